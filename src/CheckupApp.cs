@@ -76,7 +76,7 @@ internal sealed class CheckupApp
         if (_options.OutFile is not null)
         {
             string path = Path.GetFullPath(_options.OutFile);
-            await File.WriteAllTextAsync(path, PayloadBuilder.Serialize(payload, indent: true), new UTF8Encoding(false), ct).ConfigureAwait(false);
+            await File.WriteAllTextAsync(path, PayloadBuilder.Serialize(payload, indented: true), new UTF8Encoding(false), ct).ConfigureAwait(false);
             Console.WriteLine(Strings.Get("OutWritten", path));
         }
 

@@ -6,6 +6,15 @@ namespace VelleTor.Checkup;
 /// </summary>
 internal sealed class CheckupException : Exception
 {
+    /// <param name="args">The values formatted into the message when it is read.</param>
+    public CheckupException(int exitCode, string messageKey, params object[] args)
+        : base(messageKey)
+    {
+        ExitCode = exitCode;
+        MessageKey = messageKey;
+        Args = args;
+    }
+
     public int ExitCode { get; }
 
     /// <summary>The message key, useful for tests.</summary>

@@ -57,7 +57,7 @@ internal sealed class Uploader
         using var request = new HttpRequestMessage(HttpMethod.Post, _baseUrl.TrimEnd('/') + "/rest/v1/rpc/submit_checkup")
         {
             Content = new StringContent(
-                PayloadBuilder.Serialize(BuildRequestBody(code, payload), format: false),
+                PayloadBuilder.Serialize(BuildRequestBody(code, payload), indented: false),
                 new UTF8Encoding(encoderShouldEmitUTF8Identifier: false),
                 "application/json"),
         };
