@@ -47,6 +47,10 @@ internal sealed class Options
                 return args[++i];
             }
 
+            // A flag takes no value, so "--yes=false" is an unmatched argument rather than a
+            // switched-on flag.
+            bool Flag() => inline is null ? true : throw new CheckupException(1, "ErrBadArgument", args[i]);
+
             // Option names match case-insensitively; values keep their case.
             switch (arg.ToLowerInvariant())
             {
@@ -55,11 +59,11 @@ internal sealed class Options
                 case "--user": o.User = Value(); break;
                 case "--out": o.OutFile = Value(); break;
                 case "--lang": o.Lang = Value(); break;
-                case "--trust-server-certificate": o.TrustServerCertificate = true; break;
-                case "--yes" or "-y": o.Yes = true; break;
-                case "--no-send": o.NoSend = true; break;
-                case "--verbose": o.Verbose = true; break;
-                case "--help" or "-h" or "-?": o.Help = true; break;
+                case "--trust-server-certificate": o.TrustServerCertificate = Flag(); break;
+                case "--yes" or "-y": o.Yes = Flag(); break;
+                case "--no-send": o.NoSend = Flag(); break;
+                case "--verbose": o.Verbose = Flag(); break;
+                case "--help" or "-h" or "-?": o.Help = Flag(); break;
                 // Unknown arguments, including stray positional values, fail with exit code 1
                 // rather than being ignored.
                 default: throw new CheckupException(1, "ErrBadArgument", arg);

@@ -43,7 +43,7 @@ internal static class PostgrestErrors
             "P0002" => new CheckupException(ExitCodes.NetworkError, Msg.ErrExpired),
             "22023" => new CheckupException(ExitCodes.NetworkError, Msg.ErrInvalid),
             "54000" => new CheckupException(ExitCodes.NetworkError, Msg.ErrTooLarge),
-            _ when httpStatus == 429 || httpStatus == 413 => new CheckupException(ExitCodes.NetworkError, Msg.ErrTooLarge),
+            _ when httpStatus == 413 => new CheckupException(ExitCodes.NetworkError, Msg.ErrTooLarge),
             _ => new CheckupException(ExitCodes.NetworkError, Msg.ErrServer, httpStatus),
         };
     }

@@ -21,6 +21,7 @@ public class InputRulesTests
     [InlineData("--server")]
     [InlineData("stray")]
     [InlineData("-y=1")]
+    [InlineData("--yes=false")]
     public void ParseRejectsAMissingValueAndUnknownArguments(string last)
     {
         var ex = Assert.Throws<CheckupException>(() => Options.Parse(new[] { "--yes", last }));

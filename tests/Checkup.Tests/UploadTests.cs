@@ -95,7 +95,7 @@ public class UploadTests : IClassFixture<SqlServerStandIn>, IClassFixture<Portal
     [InlineData(413, "{\"code\":\"22023\"}", "ErrInvalid")]
     [InlineData(400, "{\"code\":\"54000\"}", "ErrTooLarge")]
     [InlineData(413, "<html>Too large</html>", "ErrTooLarge")]
-    [InlineData(429, "{\"message\":\"slow down\"}", "ErrTooLarge")]
+    [InlineData(429, "{\"message\":\"slow down\"}", "ErrServer")]
     [InlineData(502, "", "ErrServer")]
     public void MapPrefersTheBodysCodeOverTheStatus(int status, string body, string key)
     {
