@@ -25,12 +25,12 @@ internal sealed class CheckupApp
 
     public async Task RunAsync(CancellationToken ct)
     {
-        Console.WriteLine(Strings.Get("Banner", "1.1.0"));
-        Console.WriteLine(Strings.Get("ReadOnlyNote"));
+        Console.WriteLine(Strings.Get(Msg.Banner, "1.1.0"));
+        Console.WriteLine(Strings.Get(Msg.ReadOnlyNote));
         Console.WriteLine();
 
         string code = ResolveCode();
-        Console.WriteLine(Strings.Get("CodeUsing", code));
+        Console.WriteLine(Strings.Get(Msg.CodeUsing, code));
 
         (string server, string? user) = ResolveServerAndUser();
         SecureString? password = null;
@@ -44,7 +44,7 @@ internal sealed class CheckupApp
         // and before the upload, so no session stays open while the user is answering prompts.
         using (SqlConnection connection = await ConnectAsync(server, user, password, ct).ConfigureAwait(false))
         {
-            Console.WriteLine(Strings.Get("Running"));
+            Console.WriteLine(Strings.Get(Msg.Running));
             try
             {
                 data = await CheckupRunner.RunAsync(connection, ct).ConfigureAwait(false);
@@ -54,7 +54,7 @@ internal sealed class CheckupApp
                 Log.Verbose($"SQL error {ex.Number}: {ex.Message}");
                 // The SQL message is scrubbed before it goes into the exception, because it may
                 // later be shown to the user and a login password could appear in it.
-                throw new CheckupException(2, "ErrSql", Redactor.Scrub(ex.Message));
+                throw new CheckupException(ExitCodes.SqlError, Msg.ErrSql, Redactor.Scrub(ex.Message));
             }
         }
 
@@ -65,34 +65,34 @@ internal sealed class CheckupApp
         JsonObject payload = PayloadBuilder.Build(data, DateTime.UtcNow);
 
         Console.WriteLine();
-        Console.WriteLine(Strings.Get("SummaryHeader"));
-        Console.WriteLine("  " + Strings.Get("SummaryServer", summary.ServerName, summary.Version));
-        Console.WriteLine("  " + Strings.Get("SummaryDatabases", summary.DatabaseCount));
-        Console.WriteLine("  " + Strings.Get("SummaryScore", summary.Score));
-        Console.WriteLine("  " + Strings.Get("SummaryCounts", summary.Red, summary.Yellow, summary.NotRun));
+        Console.WriteLine(Strings.Get(Msg.SummaryHeader));
+        Console.WriteLine("  " + Strings.Get(Msg.SummaryServer, summary.ServerName, summary.Version));
+        Console.WriteLine("  " + Strings.Get(Msg.SummaryDatabases, summary.DatabaseCount));
+        Console.WriteLine("  " + Strings.Get(Msg.SummaryScore, summary.Score));
+        Console.WriteLine("  " + Strings.Get(Msg.SummaryCounts, summary.Red, summary.Yellow, summary.NotRun));
         Console.WriteLine();
-        Console.WriteLine(Strings.Get("WillSend"));
+        Console.WriteLine(Strings.Get(Msg.WillSend));
 
         if (_options.OutFile is not null)
         {
             string path = Path.GetFullPath(_options.OutFile);
             await File.WriteAllTextAsync(path, PayloadBuilder.Serialize(payload, indented: true), new UTF8Encoding(false), ct).ConfigureAwait(false);
-            Console.WriteLine(Strings.Get("OutWritten", path));
+            Console.WriteLine(Strings.Get(Msg.OutWritten, path));
         }
 
         if (_options.NoSend)
         {
-            Console.WriteLine(Strings.Get("NotSent"));
+            Console.WriteLine(Strings.Get(Msg.NotSent));
             return;
         }
 
-        if (!_options.Yes && !Confirm("SendPrompt", defaultYes: true))
+        if (!_options.Yes && !Confirm(Msg.SendPrompt, defaultYes: true))
         {
-            Console.WriteLine(Strings.Get("NotSent"));
+            Console.WriteLine(Strings.Get(Msg.NotSent));
             return;
         }
 
-        Console.WriteLine(Strings.Get("Sending"));
+        Console.WriteLine(Strings.Get(Msg.Sending));
         (string endpointUrl, string apiKey) = Endpoint.Resolve();
         var uploader = new Uploader(endpointUrl, apiKey, null);
         // The loop ends on success, or when the exception leaves it: a non-expiry error, a fourth
@@ -104,11 +104,11 @@ internal sealed class CheckupApp
                 await uploader.SubmitAsync(code, payload, ct).ConfigureAwait(false);
                 break;
             }
-            catch (CheckupException ex) when (ex.MessageKey == "ErrExpired" && CanPrompt && !_options.Yes && attempt < 3)
+            catch (CheckupException ex) when (ex.MessageKey == Msg.ErrExpired && CanPrompt && !_options.Yes && attempt < 3)
             {
                 // The code expired while the checkup ran; let the user enter a
                 // fresh one and retry the upload with the collected payload.
-                Console.WriteLine(Strings.Get("ErrExpiredRetry"));
+                Console.WriteLine(Strings.Get(Msg.ErrExpiredRetry));
                 // The payload already built is sent again unchanged; only the code changes, so the
                 // checkup is not run a second time.
                 string? fresh = PromptCode();
@@ -119,11 +119,11 @@ internal sealed class CheckupApp
                     throw;
                 }
                 code = fresh;
-                Console.WriteLine(Strings.Get("Sending"));
+                Console.WriteLine(Strings.Get(Msg.Sending));
             }
         }
 
-        Console.WriteLine(Strings.Get("Done"));
+        Console.WriteLine(Strings.Get(Msg.Done));
     }
 
     /// <summary>Ask for a code; empty input aborts so the caller rethrows.</summary>
@@ -133,7 +133,7 @@ internal sealed class CheckupApp
         // invalid try, which lets the user back out of the retry.
         for (int attempt = 0; attempt < 3; attempt++)
         {
-            Console.Write(Strings.Get("CodePrompt"));
+            Console.Write(Strings.Get(Msg.CodePrompt));
             string? input = Console.ReadLine();
             if (string.IsNullOrWhiteSpace(input))
             {
@@ -144,7 +144,7 @@ internal sealed class CheckupApp
             {
                 return code;
             }
-            Console.WriteLine(Strings.Get("CodeInvalid"));
+            Console.WriteLine(Strings.Get(Msg.CodeInvalid));
         }
         return null;
     }
@@ -156,7 +156,7 @@ internal sealed class CheckupApp
             // An explicit --code that fails to normalize is fatal, and the filename and the prompt
             // are not tried as fallbacks.
             return CheckupCode.Normalize(_options.Code)
-                ?? throw new CheckupException(1, "CodeInvalid");
+                ?? throw new CheckupException(ExitCodes.UserError, Msg.CodeInvalid);
         }
 
         // A code can come from the executable's own file name, so a downloaded, renamed binary
@@ -169,22 +169,22 @@ internal sealed class CheckupApp
 
         if (!CanPrompt)
         {
-            throw new CheckupException(1, "ErrNoInput");
+            throw new CheckupException(ExitCodes.UserError, Msg.ErrNoInput);
         }
 
         for (int attempt = 0; attempt < 3; attempt++)
         {
-            Console.Write(Strings.Get("CodePrompt"));
+            Console.Write(Strings.Get(Msg.CodePrompt));
             string? input = Console.ReadLine();
             string? code = CheckupCode.Normalize(input);
             if (code is not null)
             {
                 return code;
             }
-            Console.WriteLine(Strings.Get("CodeInvalid"));
+            Console.WriteLine(Strings.Get(Msg.CodeInvalid));
         }
 
-        throw new CheckupException(1, "CodeInvalid");
+        throw new CheckupException(ExitCodes.UserError, Msg.CodeInvalid);
     }
 
     /// <summary>Pick a server (and optional login) from the flags or a short menu.</summary>
@@ -207,7 +207,7 @@ internal sealed class CheckupApp
         {
             if (instances.Count == 0)
             {
-                throw new CheckupException(1, "ServerRequired");
+                throw new CheckupException(ExitCodes.UserError, Msg.ServerRequired);
             }
             // Without a console the first instance is used, and the list is sorted, so the choice
             // is stable from run to run.
@@ -220,13 +220,13 @@ internal sealed class CheckupApp
 
         // The login prompt only appears when no --user flag was given; declining Windows
         // authentication asks for a SQL login name.
-        if (user is null && CanPrompt && !Confirm("AuthWindowsPrompt", defaultYes: true))
+        if (user is null && CanPrompt && !Confirm(Msg.AuthWindowsPrompt, defaultYes: true))
         {
-            Console.Write(Strings.Get("UserPrompt"));
+            Console.Write(Strings.Get(Msg.UserPrompt));
             user = Console.ReadLine()?.Trim();
             if (string.IsNullOrEmpty(user))
             {
-                throw new CheckupException(1, "ErrNoInput");
+                throw new CheckupException(ExitCodes.UserError, Msg.ErrNoInput);
             }
         }
 
@@ -237,14 +237,14 @@ internal sealed class CheckupApp
     {
         if (instances.Count > 0)
         {
-            Console.WriteLine(Strings.Get("InstancesFound"));
+            Console.WriteLine(Strings.Get(Msg.InstancesFound));
             for (int i = 0; i < instances.Count; i++)
             {
                 Console.WriteLine($"  {i + 1}. {instances[i]}");
             }
-            Console.WriteLine(Strings.Get("InstanceOther"));
+            Console.WriteLine(Strings.Get(Msg.InstanceOther));
 
-            Console.Write(Strings.Get("ServerChoosePrompt"));
+            Console.Write(Strings.Get(Msg.ServerChoosePrompt));
             string? choice = Console.ReadLine()?.Trim();
             if (string.IsNullOrEmpty(choice))
             {
@@ -265,13 +265,13 @@ internal sealed class CheckupApp
             }
         }
 
-        Console.Write(Strings.Get("ServerTypePrompt"));
+        Console.Write(Strings.Get(Msg.ServerTypePrompt));
         string? typed = Console.ReadLine()?.Trim();
         if (!string.IsNullOrEmpty(typed))
         {
             return typed;
         }
-        throw new CheckupException(1, "ServerRequired");
+        throw new CheckupException(ExitCodes.UserError, Msg.ServerRequired);
     }
 
     /// <summary>Read the SQL login password without echoing it, or from the environment.</summary>
@@ -289,10 +289,10 @@ internal sealed class CheckupApp
         {
             if (!CanPrompt)
             {
-                throw new CheckupException(1, "PasswordRequired");
+                throw new CheckupException(ExitCodes.UserError, Msg.PasswordRequired);
             }
 
-            Console.Write(Strings.Get("PasswordPrompt"));
+            Console.Write(Strings.Get(Msg.PasswordPrompt));
             while (true)
             {
                 ConsoleKeyInfo key = Console.ReadKey(intercept: true);
@@ -320,7 +320,7 @@ internal sealed class CheckupApp
 
         if (typed.Length == 0)
         {
-            throw new CheckupException(1, "PasswordRequired");
+            throw new CheckupException(ExitCodes.UserError, Msg.PasswordRequired);
         }
 
         string secret = typed.ToString();
@@ -347,7 +347,7 @@ internal sealed class CheckupApp
         // once trust is true the certificate branch is skipped.
         for (; ; )
         {
-            Console.WriteLine(Strings.Get("Connecting", server));
+            Console.WriteLine(Strings.Get(Msg.Connecting, server));
             Log.Verbose($"Connecting to {server} as {(user is null ? "Windows login" : "SQL login")}, trustCert={trust}");
 
             SqlConnection connection = ConnectionFactory.Create(server, trust, user, password);
@@ -365,22 +365,22 @@ internal sealed class CheckupApp
 
                 if (!trust && ConnectionFactory.IsUntrustedCertificate(ex))
                 {
-                    Console.WriteLine(Strings.Get("CertUntrusted"));
-                    if (CanPrompt && Confirm("CertTrustPrompt", defaultYes: false))
+                    Console.WriteLine(Strings.Get(Msg.CertUntrusted));
+                    if (CanPrompt && Confirm(Msg.CertTrustPrompt, defaultYes: false))
                     {
                         trust = true;
                         continue;
                     }
-                    Console.WriteLine(Strings.Get("CertTrustHint"));
-                    throw new CheckupException(2, "ErrConnect", server, ex.Number);
+                    Console.WriteLine(Strings.Get(Msg.CertTrustHint));
+                    throw new CheckupException(ExitCodes.SqlError, Msg.ErrConnect, server, ex.Number);
                 }
 
                 if (ConnectionFactory.IsLoginFailure(ex))
                 {
-                    throw new CheckupException(2, "ErrLogin");
+                    throw new CheckupException(ExitCodes.SqlError, Msg.ErrLogin);
                 }
 
-                throw new CheckupException(2, "ErrConnect", server, ex.Number);
+                throw new CheckupException(ExitCodes.SqlError, Msg.ErrConnect, server, ex.Number);
             }
             catch (Exception ex)
             {

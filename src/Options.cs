@@ -42,14 +42,14 @@ internal sealed class Options
                 // A value-taking option as the last argument has nothing to read, so it is an
                 // error.
                 if (i + 1 >= args.Count)
-                    throw new CheckupException(1, "ErrBadArgument", arg);
+                    throw new CheckupException(ExitCodes.UserError, Msg.ErrBadArgument, arg);
                 // Advancing the loop index here makes the outer loop skip the consumed value.
                 return args[++i];
             }
 
             // A flag takes no value, so "--yes=false" is an unmatched argument rather than a
             // switched-on flag.
-            bool Flag() => inline is null ? true : throw new CheckupException(1, "ErrBadArgument", args[i]);
+            bool Flag() => inline is null ? true : throw new CheckupException(ExitCodes.UserError, Msg.ErrBadArgument, args[i]);
 
             // Option names match case-insensitively; values keep their case.
             switch (arg.ToLowerInvariant())
@@ -66,7 +66,7 @@ internal sealed class Options
                 case "--help" or "-h" or "-?": o.Help = Flag(); break;
                 // Unknown arguments, including stray positional values, fail with exit code 1
                 // rather than being ignored.
-                default: throw new CheckupException(1, "ErrBadArgument", arg);
+                default: throw new CheckupException(ExitCodes.UserError, Msg.ErrBadArgument, arg);
             }
         }
         return o;

@@ -44,7 +44,7 @@ internal static class PayloadBuilder
         // sets are allowed and the extras are ignored.
         if (data.Sets.Count < SetNames.Length)
         {
-            throw new CheckupException(2, "ErrUnexpectedResult");
+            throw new CheckupException(ExitCodes.SqlError, Msg.ErrUnexpectedResult);
         }
 
         var sets = new JsonObject();

@@ -35,8 +35,8 @@ internal static class Program
 
         if (options.Help)
         {
-            Console.WriteLine(Strings.Get("Help"));
-            return 0;
+            Console.WriteLine(Strings.Get(Msg.Help));
+            return ExitCodes.Ok;
         }
 
         using var cts = new CancellationTokenSource();
@@ -48,7 +48,7 @@ internal static class Program
             cts.Cancel();
         };
 
-        var exit = 0;
+        var exit = ExitCodes.Ok;
         try
         {
             await new CheckupApp(options).RunAsync(cts.Token).ConfigureAwait(false);
@@ -61,14 +61,14 @@ internal static class Program
         }
         catch (OperationCanceledException)
         {
-            Console.Error.WriteLine(Strings.Get("Cancelled"));
+            Console.Error.WriteLine(Strings.Get(Msg.Cancelled));
             exit = 1;
         }
         catch (Exception error)
         {
             // Full detail under -v only; the default message names just the type.
             Log.Verbose(Redactor.Scrub(error.ToString()));
-            Console.Error.WriteLine(Strings.Get("ErrUnexpected", error.GetType().Name));
+            Console.Error.WriteLine(Strings.Get(Msg.ErrUnexpected, error.GetType().Name));
             exit = 1;
         }
 
@@ -76,7 +76,7 @@ internal static class Program
         if (!options.Yes && !Console.IsInputRedirected)
         {
             Console.WriteLine();
-            Console.Write(Strings.Get("PressEnter"));
+            Console.Write(Strings.Get(Msg.PressEnter));
             Console.ReadLine();
         }
 
