@@ -25,7 +25,7 @@ internal sealed class CheckupApp
 
     public async Task RunAsync(CancellationToken ct)
     {
-        Console.WriteLine(Strings.Get(Msg.Banner, "1.1.0"));
+        Console.WriteLine(Strings.Get(Msg.Banner, PayloadBuilder.RunnerVersion));
         Console.WriteLine(Strings.Get(Msg.ReadOnlyNote));
         Console.WriteLine();
 
@@ -280,7 +280,7 @@ internal sealed class CheckupApp
         var typed = new StringBuilder();
         // The environment variable takes priority over prompting and is the only way to give a
         // password when input is redirected.
-        string? fromEnv = Environment.GetEnvironmentVariable("VELLETOR_CHECKUP_PASSWORD");
+        string? fromEnv = Environment.GetEnvironmentVariable(Program.PasswordVariable);
         if (!string.IsNullOrEmpty(fromEnv))
         {
             typed.Append(fromEnv);

@@ -42,7 +42,7 @@ internal sealed class Uploader
     {
         ["p_code"] = code,
         ["p_payload"] = payload.DeepClone(),
-        ["p_runner_version"] = "1.1.0",
+        ["p_runner_version"] = PayloadBuilder.RunnerVersion,
     };
 
     /// <summary>POSTs one upload. Throws <see cref="CheckupException"/> carrying the matching message key.</summary>
