@@ -123,19 +123,19 @@ internal static class PayloadBuilder
     {
         // Both keys are looked up before any removal, so each pair's value is still in hand when
         // the column goes.
-        var pair = finding.FirstOrDefault(kv => string.Equals(kv.Key, "Kod", StringComparison.OrdinalIgnoreCase));
-        var pairParam = finding.FirstOrDefault(kv => string.Equals(kv.Key, "Param", StringComparison.OrdinalIgnoreCase));
-        if (pair.Key is not null)
+        var codePair = finding.FirstOrDefault(kv => string.Equals(kv.Key, "Kod", StringComparison.OrdinalIgnoreCase));
+        var paramPair = finding.FirstOrDefault(kv => string.Equals(kv.Key, "Param", StringComparison.OrdinalIgnoreCase));
+        if (codePair.Key is not null)
         {
-            finding.Remove(pair.Key);
+            finding.Remove(codePair.Key);
         }
-        if (pairParam.Key is not null)
+        if (paramPair.Key is not null)
         {
-            finding.Remove(pairParam.Key);
+            finding.Remove(paramPair.Key);
         }
 
-        string? code = pair.Value is JsonValue k && k.TryGetValue<string>(out var kText)
-            ? kText.Trim() : null;
+        string? code = codePair.Value is JsonValue k && k.TryGetValue<string>(out var codeText)
+            ? codeText.Trim() : null;
         // A row with no code, or only whitespace, loses Kod/Param and gets neither "code" nor
         // "params".
         if (string.IsNullOrEmpty(code))
@@ -144,7 +144,7 @@ internal static class PayloadBuilder
         }
 
         finding["code"] = code;
-        string? paramText = pairParam.Value is JsonValue p && p.TryGetValue<string>(out var pc) ? pc : null;
+        string? paramText = paramPair.Value is JsonValue p && p.TryGetValue<string>(out var paramValue) ? paramValue : null;
         finding["params"] = ParseParams(paramText);
     }
 
@@ -206,9 +206,9 @@ internal static class PayloadBuilder
 
         // One rule can emit several rows: count distinct findings at their highest priority
         // (1, 2 and 9 are counted).
-        var level1 = 0;
-        var level2 = 0;
-        var level3 = 0;
+        var red = 0;
+        var yellow = 0;
+        var notRun = 0;
         // A missing findings set or Oncelik column leaves all three counts at zero.
         if (data.Sets.Count > 1)
         {
@@ -246,9 +246,9 @@ internal static class PayloadBuilder
                     // Priorities other than 1, 2 and 9 are kept in best but counted nowhere.
                     switch (level)
                     {
-                        case 1: level1++; break;
-                        case 2: level2++; break;
-                        case 9: level3++; break;
+                        case 1: red++; break;
+                        case 2: yellow++; break;
+                        case 9: notRun++; break;
                     }
                 }
             }
@@ -258,12 +258,12 @@ internal static class PayloadBuilder
 
         // Priority-9 findings do not lower the score. Example: 3 at priority 1 and 10 at priority
         // 2 give 100-45-40=15; 7 at priority 1 give -5, which is clamped to 0.
-        var score = Math.Max(0, 100 - 15 * level1 - 4 * level2);
+        var score = Math.Max(0, 100 - 15 * red - 4 * yellow);
         return new CheckupSummary(
             Cell("SunucuAdi"),
             Cell("SurumAdi"),
             databaseCount,
-            level1, level2, level3,
+            red, yellow, notRun,
             score);
     }
 
