@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 
 namespace VelleTor.Checkup;
@@ -19,10 +22,10 @@ internal static partial class CheckupRunner
     public static string LoadScript()
     {
         using var stream = typeof(CheckupRunner).Assembly.GetManifestResourceStream(ScriptResource)
-            ?? throw new System.InvalidOperationException("Embedded resource missing: " + ScriptResource);
+            ?? throw new InvalidOperationException("Embedded resource missing: " + ScriptResource);
         // BOM detection lets a UTF-16 or UTF-8-with-BOM script load correctly; without a BOM the
         // text is read as UTF-8.
-        using var reader = new System.IO.StreamReader(stream, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
+        using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
         return reader.ReadToEnd();
     }
 
@@ -43,8 +46,8 @@ internal static partial class CheckupRunner
         return m.Groups["v"].Value;
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"check-up v(?<v>[0-9]+(?:\.[0-9]+)*)", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex VersionRegex();
+    [GeneratedRegex(@"check-up v(?<v>[0-9]+(?:\.[0-9]+)*)", RegexOptions.CultureInvariant)]
+    private static partial Regex VersionRegex();
 
     /// <summary>Executes the embedded script on the given connection (must already be open).</summary>
     public static async Task<CheckupData> RunAsync(SqlConnection connection, CancellationToken ct)
@@ -83,7 +86,7 @@ internal static partial class CheckupRunner
                         {
                             // DBNull becomes null so that later serialization emits JSON null
                             // rather than a DBNull object.
-                            if (row[i] is System.DBNull)
+                            if (row[i] is DBNull)
                             {
                                 row[i] = null;
                             }
@@ -109,7 +112,7 @@ internal static partial class CheckupRunner
             command.CommandTimeout = 30;
             var value = await command.ExecuteScalarAsync(ct).ConfigureAwait(false);
             // Invariant culture keeps the conversion independent of the machine's locale.
-            offsetMinutes = System.Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture);
+            offsetMinutes = Convert.ToInt32(value, CultureInfo.InvariantCulture);
         }
 
         return new CheckupData(results, offsetMinutes, scriptVersion);

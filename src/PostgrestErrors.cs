@@ -23,14 +23,14 @@ internal static class PostgrestErrors
         {
             try
             {
-                if (System.Text.Json.Nodes.JsonNode.Parse(body) is System.Text.Json.Nodes.JsonObject root &&
-                    root["code"] is System.Text.Json.Nodes.JsonValue value &&
+                if (JsonNode.Parse(body) is JsonObject root &&
+                    root["code"] is JsonValue value &&
                     value.TryGetValue<string>(out var parsed))
                 {
                     code = parsed;
                 }
             }
-            catch (System.Text.Json.JsonException)
+            catch (JsonException)
             {
                 // not JSON: fall through to the generic message below
             }

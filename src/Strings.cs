@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Resources;
 
 namespace VelleTor.Checkup;
@@ -14,7 +15,7 @@ internal static class Strings
     private static readonly ResourceManager Manager = new(BaseName, typeof(Strings).Assembly);
 
     /// <summary>The active language; defaults to the UI culture.</summary>
-    public static System.Globalization.CultureInfo Culture { get; set; } = System.Globalization.CultureInfo.CurrentUICulture;
+    public static CultureInfo Culture { get; set; } = CultureInfo.CurrentUICulture;
 
     /// <summary>Looks up a localized string and formats it; falls back to the key itself if missing.</summary>
     public static string Get(string key, params object[] args) => Format(key, Culture, args);
@@ -22,7 +23,7 @@ internal static class Strings
     /// <summary>
     /// Explicit-culture lookup + format; falls back to the key itself if missing.
     /// </summary>
-    public static string Format(string key, System.Globalization.CultureInfo culture, params object[] args)
+    public static string Format(string key, CultureInfo culture, params object[] args)
     {
         // A missing key shows the key text itself, so a resource gap never throws.
         var format = Manager.GetString(key, culture) ?? key;
@@ -35,7 +36,7 @@ internal static class Strings
     /// Maps a language value (en/tr, any case, optionally a region like tr-TR) to a culture.
     /// Unknown values return null so callers can warn and keep the default.
     /// </summary>
-    public static System.Globalization.CultureInfo? ParseLanguage(string? value)
+    public static CultureInfo? ParseLanguage(string? value)
     {
         if (string.IsNullOrWhiteSpace(value))
         {
@@ -49,8 +50,8 @@ internal static class Strings
         // neutral .resx files.
         return code switch
         {
-            "en" => System.Globalization.CultureInfo.GetCultureInfo("en"),
-            "tr" => System.Globalization.CultureInfo.GetCultureInfo("tr"),
+            "en" => CultureInfo.GetCultureInfo("en"),
+            "tr" => CultureInfo.GetCultureInfo("tr"),
             _ => null,
         };
     }
