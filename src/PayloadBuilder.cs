@@ -279,7 +279,7 @@ internal static class PayloadBuilder
         return -1;
     }
 
-    /// <summary>JSON text of the payload (one-the-wire or pretty for the file).</summary>
+    /// <summary>JSON text of the payload (on-the-wire or pretty for the file).</summary>
     public static string Serialize(JsonNode node, bool indented = false)
     {
         // A copy is made so that the shared JsonOptions instance is never changed.

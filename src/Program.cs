@@ -66,7 +66,7 @@ internal static class Program
         }
         catch (Exception error)
         {
-            // Full detail under -v only; the default message names just the type.
+            // Full detail under --verbose only; the default message names just the type.
             Log.Verbose(Redactor.Scrub(error.ToString()));
             Console.Error.WriteLine(Strings.Get(Msg.ErrUnexpected, error.GetType().Name));
             exit = 1;
@@ -84,11 +84,11 @@ internal static class Program
     }
 
     /// <summary>
-    /// -lang wins, then the machine culture, then English.
+    /// --lang wins, then the machine culture, then English.
     /// </summary>
     private static void SelectLanguage(string? lang)
     {
-        // An unrecognized -lang value falls through to the machine culture instead of failing.
+        // An unrecognized --lang value falls through to the machine culture instead of failing.
         Strings.Culture =
             Strings.ParseLanguage(lang) ??
             Strings.ParseLanguage(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName) ??
